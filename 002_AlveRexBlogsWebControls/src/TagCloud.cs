@@ -12,8 +12,6 @@ using System.Xml;
 
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Utilities;
-using Microsoft.SharePoint.WebControls;
-using Mvp.Xml.XInclude;
 
 #endregion NameSpaces
 

@@ -1,0 +1,28 @@
+using System;
+using System.Diagnostics;
+
+namespace AlveRex.Common
+{
+    /// <summary>
+    /// Logs errors of the web controls to the trace listeners of the application in force.
+    /// </summary>
+    public static class Logger
+    {
+        /// <summary>
+        /// Processes an exception by logging it with the whole chain of its inner exceptions
+        /// </summary>
+        /// <param name="ex">Any exception</param>
+        public static void LogError(Exception ex)
+        {
+            string msgEx = ex.Message + " " + ex.StackTrace;
+            Exception innerEx = ex.InnerException;
+            while (innerEx != null)
+            {
+                msgEx = msgEx + "Inner Error: " + innerEx.Message + " " + innerEx.StackTrace;
+                innerEx = innerEx.InnerException;
+            }
+
+            Trace.TraceError("AlveRex : " + msgEx);
+        }
+    }
+}
