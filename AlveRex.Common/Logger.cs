@@ -1,10 +1,11 @@
 using System;
 using System.Diagnostics;
+using System.Reflection;
 
 namespace AlveRex.Common
 {
     /// <summary>
-    /// Logs errors of the web controls to the trace listeners of the application in force.
+    /// Logs errors of the web controls to the standard error and the Application event log.
     /// </summary>
     public static class Logger
     {
@@ -22,7 +23,9 @@ namespace AlveRex.Common
                 innerEx = innerEx.InnerException;
             }
 
-            Trace.TraceError("AlveRex : " + msgEx);
+            Console.Error.WriteLine(msgEx);
+            EventLog log = new EventLog("Application", ".", "AlveRex");
+            log.WriteEntry(Assembly.GetExecutingAssembly().FullName + " : " + msgEx, EventLogEntryType.Error, 10029);
         }
     }
 }

@@ -39,9 +39,12 @@ namespace AlveRex.Blogs.WebControls
             XslCompiledTransform view = new XslCompiledTransform();
             using (XmlReader reader = XmlReader.Create(typeof(List).Assembly.GetManifestResourceStream(GetType().Name + ".xsl")))
             {
-                view.Load(reader);
+                view.Load(reader, XsltSettings.Default, null);
             }
-            view.Transform(BuildDocument(), null, writer);
+            using (XmlWriter output = XmlWriter.Create(writer, view.OutputSettings))
+            {
+                view.Transform(BuildDocument(), null, output, null);
+            }
         }
     }
 }

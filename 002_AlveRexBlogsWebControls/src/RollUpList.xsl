@@ -16,9 +16,9 @@
             </xsl:when>
             <xsl:when test="@url">
               <a href="{@url}"><xsl:value-of select="@displayName" /></a>
-              <span class="date"><xsl:value-of select="@createdDate" disable-output-escaping="yes" /></span>
-              <span class="author"><xsl:value-of select="@userName" disable-output-escaping="yes" /></span>
-              <span class="list"><xsl:value-of select="@parentDisplayName" disable-output-escaping="yes" /></span>
+              (<span class="date"><xsl:value-of select="@createdDate" disable-output-escaping="yes" /></span>)
+              by <span class="author"><xsl:value-of select="@userName" disable-output-escaping="yes" /></span>
+              in <span class="list"><xsl:value-of select="@parentDisplayName" disable-output-escaping="yes" /></span>
             </xsl:when>
             <xsl:otherwise>
               <span class="author"><xsl:value-of select="@userName" /></span>

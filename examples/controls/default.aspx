@@ -1,0 +1,17 @@
+<%@ Page Language="C#" %>
+<%@ Register TagPrefix="alverex" Namespace="AlveRex.Blogs.WebControls" Assembly="AlveRex.Blogs.WebControls" %>
+<html>
+<head><title>Community</title></head>
+<body>
+  <h2>Tags</h2>
+  <alverex:TagCloud ID="Tags" runat="server" ListName="Posts" TagPageURL="Tags.aspx?Name=" />
+  <h2>Latest posts</h2>
+  <alverex:RollUpList ID="LatestPosts" runat="server" ReportView="LatestPosts" />
+  <h2>Unanswered</h2>
+  <alverex:RollUpList ID="Unanswered" runat="server" ReportView="LatestUnansweredDiscussionPosts" />
+  <h2>Most active authors</h2>
+  <alverex:RollUpList ID="Authors" runat="server" ReportView="MostActiveAuthors" />
+  <h2>Recent documents</h2>
+  <alverex:RollUpList ID="Documents" runat="server" ReportView="MostRecentArtifacts" />
+</body>
+</html>

@@ -1,0 +1,120 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Text.RegularExpressions;
+using System.Web;
+using System.Web.UI;
+using AlveRex.Blogs.WebControls;
+using Xunit;
+
+namespace AlveRex.Tests
+{
+    public class ControlsSite : ServedSite
+    {
+        public ControlsSite() : base("examples/controls", 8081) { }
+    }
+
+    /// <summary>
+    /// The controls on the example page (examples/controls), served, and rendered in-process on its content.
+    /// </summary>
+    public class WebControlsTests : IClassFixture<ControlsSite>
+    {
+        private readonly ControlsSite site;
+
+        public WebControlsTests(ControlsSite site)
+        {
+            this.site = site;
+        }
+
+        /// <summary>The link texts and the text of each item in the page's control with that id.</summary>
+        private string[] Section(string id, string userAgent = "Mozilla/5.0") =>
+            Items(Regex.Match(site.Get("/default.aspx", userAgent).Body, "<div id=\"" + id + "\">(.*?)</div>", RegexOptions.Singleline).Groups[1].Value);
+
+        private static string[] Items(string markup) =>
+            Regex.Matches(markup, "<(a|li)[^>]*>(.*?)</\\1>", RegexOptions.Singleline)
+                .Cast<Match>().Select(m => Regex.Replace(Regex.Replace(m.Value, "<[^>]+>", ""), "\\s+", " ").Trim()).ToArray();
+
+        [Fact]
+        public void TagCloudLinksEachTagOnceByNameWithItsCountAndWeight()
+        {
+            string page = site.Get("/default.aspx").Body;
+            Assert.Contains("<a href=\"http://127.0.0.1:8081/Tags.aspx?Name=Blogs\" title=\"2 posts\" class=\"tag3\">Blogs</a> "
+                + "<a href=\"http://127.0.0.1:8081/Tags.aspx?Name=Sharepoint\" title=\"3 posts\" class=\"tag1\">Sharepoint</a> "
+                + "<a href=\"http://127.0.0.1:8081/Tags.aspx?Name=Tags\" title=\"1 posts\" class=\"tag4\">Tags</a> "
+                + "<a href=\"http://127.0.0.1:8081/Tags.aspx?Name=Web Parts\" title=\"1 posts\" class=\"tag4\">Web Parts</a>", page);
+        }
+
+        [Fact]
+        public void TagCloudIsHiddenFromRobots()
+        {
+            Assert.Empty(Section("Tags", "Some-Robot/1.0"));
+            Assert.Contains("<div id=\"LatestPosts\">", site.Get("/default.aspx", "Some-Robot/1.0").Body);
+        }
+
+        [Fact]
+        public void LatestPostsListsThreadsByLastUpdate()
+        {
+            Assert.Equal(new[] { "Release date? (04/04/2026 08:00:00) by Cara Diaz in Team Discussions",
+                "How do tags work? (04/05/2026 08:00:00) by Bob Stone in Discussions",
+                "Welcome to the forum (04/01/2026 08:00:00) by Ann Lee in Discussions",
+                "Who has the keys? (04/02/2026 08:00:00) by Ann Lee in Team Discussions" },
+                Section("LatestPosts"));
+        }
+
+        [Fact]
+        public void UnansweredListsThreadsWithoutRepliesNewestFirst()
+        {
+            Assert.Equal(new[] { "How do tags work?", "Who has the keys?" }, Section("Unanswered").Select(Title));
+        }
+
+        [Fact]
+        public void MostActiveAuthorsCountsDocumentsAndPosts()
+        {
+            Assert.Equal(new[] { "Ann Lee (5)", "Bob Stone (4)", "Cara Diaz (2)" }, Section("Authors"));
+        }
+
+        [Fact]
+        public void MostRecentArtifactsListsNewestDocumentsButPages()
+        {
+            Assert.Equal(new[] { "notes.txt", "budget.xlsx", "plan.docx" }, Section("Documents").Select(Title));
+        }
+
+        /// <summary>Renders the control in-process for a request to url, on the example content.</summary>
+        private static string[] Render(List control, string url = "http://127.0.0.1:8081/default.aspx")
+        {
+            Environment.SetEnvironmentVariable("SharePointContent", Repo.Path("examples/controls/content.xml"));
+            HttpContext.Current = new HttpContext(new HttpRequest("default.aspx", url, ""), new HttpResponse(TextWriter.Null));
+            StringWriter markup = new StringWriter();
+            control.RenderControl(new HtmlTextWriter(markup));
+            return Items(markup.ToString()).Concat(Regex.Matches(markup.ToString(), "class=\"error\">(.*?)<").Cast<Match>().Select(m => m.Groups[1].Value)).ToArray();
+        }
+
+        private static string Title(string item) => item.Substring(0, item.IndexOf(" ("));
+
+        private static string[] Titles(RollUpList control, string url = "http://127.0.0.1:8081/default.aspx") =>
+            Render(control, url).Select(Title).ToArray();
+
+        [Fact]
+        public void RollUpListTakesTheWebsThatItsSettingsSelect()
+        {
+            Assert.Equal(new[] { "budget.xlsx", "plan.docx" }, Titles(new RollUpList { ReportView = ReportViewType.MostRecentArtifacts, MaxSiteDepth = 0 }));
+            Assert.Equal(new[] { "logo.svg", "notes.txt", "budget.xlsx", "plan.docx" }, Titles(new RollUpList { ReportView = ReportViewType.MostRecentArtifacts, MaxSiteDepth = 2 }));
+            Assert.Equal(new[] { "logo.svg", "notes.txt" }, Titles(new RollUpList { ReportView = ReportViewType.MostRecentArtifacts }, "http://127.0.0.1:8081/team/default.aspx"));
+            Assert.Equal(new[] { "Old question" }, Titles(new RollUpList { Sites = "http://127.0.0.1:8081/sites/archive" }));
+        }
+
+        [Fact]
+        public void RollUpListShowsAtMostMaxDisplayItems()
+        {
+            Assert.Equal(new[] { "Release date?", "How do tags work?" }, Titles(new RollUpList { MaxDisplayItems = 2 }));
+            Assert.Equal(new[] { "Ann Lee (5)" }, Render(new RollUpList { ReportView = ReportViewType.MostActiveAuthors, MaxDisplayItems = 1 }));
+        }
+
+        [Fact]
+        public void AnErrorRendersItsMessage()
+        {
+            Assert.Equal(new[] { "List 'Drafts' does not exist at this site." }, Render(new TagCloud { ListName = "Drafts" }));
+            Assert.Equal(new[] { "There is no site collection at http://127.0.0.1:9/" }, Render(new RollUpList { Sites = "http://127.0.0.1:9/" }));
+        }
+    }
+}
