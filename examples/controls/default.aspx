@@ -13,5 +13,7 @@
   <alverex:RollUpList ID="Authors" runat="server" ReportView="MostActiveAuthors" />
   <h2>Recent documents</h2>
   <alverex:RollUpList ID="Documents" runat="server" ReportView="MostRecentArtifacts" />
+  <h2>Site statistics</h2>
+  <alverex:RollUpList ID="Statistics" runat="server" ReportView="SiteStatistics" />
 </body>
 </html>

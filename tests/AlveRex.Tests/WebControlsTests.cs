@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
@@ -77,6 +78,28 @@ namespace AlveRex.Tests
         public void MostRecentArtifactsListsNewestDocumentsButPages()
         {
             Assert.Equal(new[] { "notes.txt", "budget.xlsx", "plan.docx" }, Section("Documents").Select(Title));
+        }
+
+        [Fact]
+        public void SiteStatisticsTotalsUsersSitesPostsThreadsAndDocuments()
+        {
+            string database = Path.Combine(Path.GetTempPath(), "alverex-users-" + Guid.NewGuid() + ".db");
+            Process.Start("sqlite3", database + " \".read " + Repo.Path("examples/controls/users.sql") + "\"").WaitForExit();
+            using (Process sqlServer = Process.Start(new ProcessStartInfo("mono", Repo.Path("stubs/SqlServer/bin/Debug/net48/SqlServerStandIn.exe") + " 14330 " + database) { UseShellExecute = false, RedirectStandardOutput = true }))
+            {
+                try
+                {
+                    sqlServer.StandardOutput.ReadLine();
+                    Assert.Equal(new[] { "Users: 3, Sites: 2, Discussion posts: 7, Threads: 4, Documents: 5" }, Section("Statistics"));
+                    Process.Start("sqlite3", database + " \"drop table aspnet_users\"").WaitForExit();
+                    Assert.Contains("no such table: dbo.aspnet_users", site.Get("/default.aspx").Body);
+                }
+                finally
+                {
+                    sqlServer.Kill();
+                    File.Delete(database);
+                }
+            }
         }
 
         /// <summary>Renders the control in-process for a request to url, on the example content.</summary>
