@@ -180,7 +180,7 @@ namespace AlveRex.TagsProcessor
                     System.Environment.Exit(0);
                 }
 
-                BuildXMLFile(siteUrl, blogSectionTagFileUrl, Convert.ToInt16(blogSectionTagFileMaxItems), tagColumns);
+                BuildXMLFile(blogSectionUrl, blogSectionTagFileUrl, Convert.ToInt16(blogSectionTagFileMaxItems), tagColumns);
 
 
 			}
@@ -220,15 +220,15 @@ namespace AlveRex.TagsProcessor
         private static void BuildXMLFile(string startingSiteUrl, string destinationFileUrl, int maxItems, string tagColumns)
         {
             // Keyed by tag name, so each distinct tag appears once and its Count accumulates
-            // across every web and list. It is filled fresh for each output file, meaning all
-            // three files rescan the whole site.
+            // across every web and list. It is filled fresh for each output file, meaning each
+            // file rescans the whole site collection it is built from.
             SortedList homePageTags = new SortedList();
 
             using(SPSite site = new SPSite(startingSiteUrl))
             {
                 
-                // AllWebs includes every web in the site collection, so tags from subsites count
-                // toward each file regardless of which file is being built.
+                // AllWebs includes every web in the site collection, so tags from its subsites
+                // count toward the file being built.
                 for (int j = 0; j < site.AllWebs.Count; j++)
                 {
                     AddTagsToList(site.AllWebs[j],ref homePageTags, tagColumns);
