@@ -18,8 +18,11 @@ namespace AlveRex.Tests
         {
             root = "http://127.0.0.1:" + port;
             serve = Process.Start(new ProcessStartInfo("bash", Repo.Path("examples/serve") + " " + Repo.Path(folder) + " " + port) { UseShellExecute = false });
-            for (int tries = 0; Get("/").Status == 0 || Get("/").Status == HttpStatusCode.BadGateway; tries++)
+            for (int tries = 0; ; tries++)
             {
+                HttpStatusCode status = Get("/").Status;
+                if (status != 0 && status != HttpStatusCode.BadGateway)
+                    break;
                 if (tries > 120)
                     throw new TimeoutException("The example site " + folder + " did not start");
                 Thread.Sleep(500);
