@@ -27,7 +27,7 @@ namespace AlveRex.Tests
             this.site = site;
         }
 
-        /// <summary>The link texts and the text of each item in the page's control with that id.</summary>
+        /// <summary>The text of each item in the page's control with that id, or of each link where it has no items.</summary>
         private string[] Section(string id, string userAgent = "Mozilla/5.0") =>
             Items(Regex.Match(site.Get("/default.aspx", userAgent).Body, "<div id=\"" + id + "\">(.*?)</div>", RegexOptions.Singleline).Groups[1].Value);
 
@@ -48,17 +48,20 @@ namespace AlveRex.Tests
         [Fact]
         public void TagCloudIsHiddenFromRobots()
         {
-            Assert.Empty(Section("Tags", "Some-Robot/1.0"));
-            Assert.Contains("<div id=\"LatestPosts\">", site.Get("/default.aspx", "Some-Robot/1.0").Body);
+            string page = site.Get("/default.aspx", "Some-Robot/1.0").Body;
+            Assert.DoesNotContain("<div id=\"Tags\">", page);
+            Assert.Contains("<div id=\"LatestPosts\">", page);
         }
 
         [Fact]
         public void LatestPostsListsThreadsByLastUpdate()
         {
-            Assert.Equal(new[] { "Release date? (04/04/2026 08:00:00) by Cara Diaz in Team Discussions",
-                "How do tags work? (04/05/2026 08:00:00) by Bob Stone in Discussions",
-                "Welcome to the forum (04/01/2026 08:00:00) by Ann Lee in Discussions",
-                "Who has the keys? (04/02/2026 08:00:00) by Ann Lee in Team Discussions" },
+            // the site shows the dates in the culture that this process shares with it
+            Func<int, string> created = day => new DateTime(2026, 4, day, 8, 0, 0).ToString();
+            Assert.Equal(new[] { "Release date? (" + created(4) + ") by Cara Diaz in Team Discussions",
+                "How do tags work? (" + created(5) + ") by Bob Stone in Discussions",
+                "Welcome to the forum (" + created(1) + ") by Ann Lee in Discussions",
+                "Who has the keys? (" + created(2) + ") by Ann Lee in Team Discussions" },
                 Section("LatestPosts"));
         }
 
