@@ -133,6 +133,15 @@ namespace AlveRex.Blogs.WebControls
                 errorDoc.LoadXml(string.Format("<Error>{0}</Error>", ex.Message));
                 return errorDoc;
             }
+            finally
+            {
+                // The webs and site collections opened for the roll-up are closed; the context's own are left open
+                foreach (SPWeb web in _availableWebs)
+                {
+                    if (web != SPContext.Current.Web) web.Dispose();
+                    if (web.Site != SPContext.Current.Site) web.Site.Dispose();
+                }
+            }
         }
 
         #endregion
@@ -261,9 +270,6 @@ namespace AlveRex.Blogs.WebControls
                     }
                 }
 
-                Microsoft.SharePoint.SPSecurity.RunWithElevatedPrivileges(
-                  delegate()
-                  {
                       using (SPSite _site = new SPSite(web.Site.ID))
                       {
                           using (SPWeb _web = _site.OpenWeb(web.ID))
@@ -283,8 +289,6 @@ namespace AlveRex.Blogs.WebControls
                               }
                           }
                       }
-                  }
-                );
             }
             
             string _authorName = string.Empty;
@@ -323,9 +327,6 @@ namespace AlveRex.Blogs.WebControls
 
             foreach (SPWeb web in _availableWebs)
             {
-                Microsoft.SharePoint.SPSecurity.RunWithElevatedPrivileges(
-                  delegate()
-                  {
                       using (SPSite _site = new SPSite(web.Site.ID))
                       {
                           using (SPWeb _web = _site.OpenWeb(web.ID))
@@ -361,8 +362,6 @@ namespace AlveRex.Blogs.WebControls
                               }
                           }
                       }
-                  }
-                );
             }
 
             dataRows = _dtItems.Select(string.Empty, "Created DESC");
@@ -377,9 +376,6 @@ namespace AlveRex.Blogs.WebControls
 
             foreach (SPWeb web in _availableWebs)
             {
-                Microsoft.SharePoint.SPSecurity.RunWithElevatedPrivileges(
-                  delegate()
-                  {
                       using (SPSite _site = new SPSite(web.Site.ID))
                       {
                           using (SPWeb _web = _site.OpenWeb(web.ID))
@@ -415,8 +411,6 @@ namespace AlveRex.Blogs.WebControls
                               }
                           }
                       }
-                  }
-                );
 
             }
 
@@ -643,7 +637,7 @@ namespace AlveRex.Blogs.WebControls
             item.User = _user;
             item.ParentEntityDisplayName = listItem.ParentList.Title;   
             item.ParentEntityURL = SPUtility.GetFullUrl(listItem.ParentList.ParentWeb.Site, listItem.ParentList.DefaultViewUrl);
-            item.Created = Convert.ToDateTime(listItem[SPBuiltInFieldId.Created].ToString(), CultureInfo.InvariantCulture);
+            item.Created = Convert.ToDateTime(listItem[SPBuiltInFieldId.Created], CultureInfo.InvariantCulture);
 
             item.EntityID = listItem.UniqueId;
 
@@ -656,13 +650,13 @@ namespace AlveRex.Blogs.WebControls
                     int _iLocation = _sFileLocation.LastIndexOf("/");
                     _sFileLocation = _sFileLocation.Substring(0, _iLocation);
                     item.EntityURL = listItem.Web.Url + "/" + _sFileLocation;
-                    item.Modified = Convert.ToDateTime(listItem[SPBuiltInFieldId.Modified].ToString(), CultureInfo.InvariantCulture);
+                    item.Modified = Convert.ToDateTime(listItem[SPBuiltInFieldId.Modified], CultureInfo.InvariantCulture);
                 }
                 else
                 {
                     item.EntityDisplayName = listItem.Name;
                     item.EntityURL = listItem.Web.Url + "/" + listItem.Url;
-                    item.Modified = Convert.ToDateTime(listItem[SPBuiltInFieldId.Modified].ToString(), CultureInfo.InvariantCulture);
+                    item.Modified = Convert.ToDateTime(listItem[SPBuiltInFieldId.Modified], CultureInfo.InvariantCulture);
                 }
             }
             else
@@ -671,11 +665,11 @@ namespace AlveRex.Blogs.WebControls
                 item.EntityURL = listItem.Web.Url + "/" + listItem.Url;
                 if (listItem[SPBuiltInFieldId.DiscussionLastUpdated] != null)
                 {
-                    item.Modified = Convert.ToDateTime(listItem[SPBuiltInFieldId.DiscussionLastUpdated].ToString(), CultureInfo.InvariantCulture);
+                    item.Modified = Convert.ToDateTime(listItem[SPBuiltInFieldId.DiscussionLastUpdated], CultureInfo.InvariantCulture);
                 }
                 else
                 {
-                    item.Modified = Convert.ToDateTime(listItem[SPBuiltInFieldId.Modified].ToString(), CultureInfo.InvariantCulture);
+                    item.Modified = Convert.ToDateTime(listItem[SPBuiltInFieldId.Modified], CultureInfo.InvariantCulture);
                 }
             }
 
@@ -716,12 +710,12 @@ namespace AlveRex.Blogs.WebControls
 
         public void CreateAvailableWebsList(SPSite Site)
         {
-            // If the author has chosen to not include subsites and no URLs are included in the list, get the root web
-            if (!_IncludeSubsites)
+            // If no URLs are included in the list, get the current web, and its subsites if the author has chosen to include them
+            if ((this._sitesList == null) || (this._sitesList.Length < 1))
             {
-                if ((this._sitesList == null) || (this._sitesList.Length < 1))
+                _availableWebs.Add(SPContext.Current.Web);
+                if (_IncludeSubsites)
                 {
-                    _availableWebs.Add(SPContext.Current.Web);
                     this.CreateAvailableWebsList(SPContext.Current.Site, SPContext.Current.Web, 1);
                 }
             }
@@ -735,33 +729,27 @@ namespace AlveRex.Blogs.WebControls
                     {
                         try
                         {
-                            Microsoft.SharePoint.SPSecurity.RunWithElevatedPrivileges(
-                              delegate()
-                              {
-                                  using (SPSite site = new SPSite(url))
-                                  {
-                                      if (site.ID == Site.ID)
-                                      {
-                                          if (!_IncludeSubsites)
-                                          {
-                                              using (SPWeb web = site.OpenWeb(site.RootWeb.ID))
-                                              {
-                                                  _availableWebs.Add(web);
-                                                  this.CreateAvailableWebsList(site, web, 1);
-                                              }
-                                          }
-                                      }
-                                      else
-                                      {
-                                          using (SPWeb web = site.OpenWeb(site.RootWeb.ID))
-                                          {
-                                              _availableWebs.Add(web);
-                                              this.CreateAvailableWebsList(site, web, 1);
-                                          }
-                                      }
-                                  }
-                              }
-                            );
+                            // Opened as the current user, and left open for the report: BuildDocument closes them
+                            SPSite site = new SPSite(url);
+                            if (site.ID == Site.ID)
+                            {
+                                if (!_IncludeSubsites)
+                                {
+                                    SPWeb web = site.OpenWeb(site.RootWeb.ID);
+                                    _availableWebs.Add(web);
+                                    this.CreateAvailableWebsList(site, web, 1);
+                                }
+                                else
+                                {
+                                    site.Dispose();
+                                }
+                            }
+                            else
+                            {
+                                SPWeb web = site.OpenWeb(site.RootWeb.ID);
+                                _availableWebs.Add(web);
+                                this.CreateAvailableWebsList(site, web, 1);
+                            }
                         }
                         catch (Exception ex)
                         {
@@ -784,25 +772,20 @@ namespace AlveRex.Blogs.WebControls
                     _webSecure = new SPSecurity.CodeToRunElevated(
                   delegate()
                   {
-                      using (SPSite _startSite = new SPSite(Site.ID))
+                      // The subwebs of the web itself, as the current user may see them, stay open for the report
+                      SPWebCollection depthWebs = Web.GetSubwebsForCurrentUser();
+
+                      foreach (SPWeb _subWeb in depthWebs)
                       {
-                          using (SPWeb _web = _startSite.OpenWeb(Web.ID))
-                          {
-                              SPWebCollection depthWebs = _web.Webs;
+                          _availableWebs.Add(_subWeb);
 
-                              foreach (SPWeb _subWeb in depthWebs)
-                              {
-                                  _availableWebs.Add(_subWeb);
-
-                                  this.CreateAvailableWebsList(Site, _subWeb, (depth + 1));
-                              }
-                          }
+                          this.CreateAvailableWebsList(Site, _subWeb, (depth + 1));
                       }
                   }
                 );
                 }
 
-                SPSecurity.RunWithElevatedPrivileges(_webSecure);
+                _webSecure();
             }
         }
         #endregion

@@ -43,7 +43,10 @@ namespace Microsoft.SharePoint
 
     public class SPPermissionCollection
     {
-        public bool DoesUserHavePermissions(SPRights rights) => true;
+        private readonly SPList list;
+        internal SPPermissionCollection(SPList list) { this.list = list; }
+
+        public bool DoesUserHavePermissions(SPRights rights) => Content.MayView(list.ParentWeb.Site, list.Element);
     }
 
     public class SPFieldCollection
@@ -79,7 +82,7 @@ namespace Microsoft.SharePoint
         public string DefaultViewUrl => new Uri(ParentWeb.Url).AbsolutePath.TrimEnd('/') + "/" + RootFolder + "/AllItems.aspx";
 
         public SPFieldCollection Fields => new SPFieldCollection(("Title;Author;Created;Modified;" + Content.Attribute(Element, "Fields")).Split(';'));
-        public SPPermissionCollection Permissions => new SPPermissionCollection();
+        public SPPermissionCollection Permissions => new SPPermissionCollection(this);
 
         /// <summary>A discussion board has the view Subject, of its threads, newest first.</summary>
         public Dictionary<string, SPView> Views => BaseTemplate != SPListTemplateType.DiscussionBoard ? new Dictionary<string, SPView>()
@@ -125,7 +128,8 @@ namespace Microsoft.SharePoint
         public string Url => (Element.Parent.Name == "Item" ? new SPListItem(ParentList, Element.Parent).Url : ParentList.RootFolder)
             + "/" + (Name ?? (IsFolder ? Title : ID + "_.000"));
 
-        public object this[Guid fieldId] => Value(SPBuiltInFieldId.Names[fieldId]);
+        /// <summary>Author reads as its text, the dates as DateTime values, null where the item has none.</summary>
+        public object this[Guid fieldId] => fieldId == SPBuiltInFieldId.Author ? Value("Author") : (object)(DateTime?)Element.Attribute(SPBuiltInFieldId.Names[fieldId]);
 
         /// <summary>Author reads "id;#Name", a thread's ItemChildCount its number of replies, other fields their text.</summary>
         internal string Value(string field)
@@ -139,6 +143,6 @@ namespace Microsoft.SharePoint
 
         public string GetFormattedValue(string field) => Value(field) ?? string.Empty;
 
-        public bool DoesUserHavePermissions(SPBasePermissions permissions) => true;
+        public bool DoesUserHavePermissions(SPBasePermissions permissions) => Content.MayView(Web.Site, Element);
     }
 }

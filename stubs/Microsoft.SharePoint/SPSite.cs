@@ -1,6 +1,7 @@
 // Stand-in for the SharePoint object model (Microsoft.SharePoint), a host that can't be had here.
 // It is not SharePoint: it holds only the members that this project calls, working on the site
-// collections described by one content file (see README.md). Every user may view every item.
+// collections described by one content file (see README.md). A user may view what the content's
+// Readers allow; code run elevated, as the system account, may view everything.
 using System;
 using System.Collections.Concurrent;
 using System.Configuration;
@@ -35,11 +36,19 @@ namespace Microsoft.SharePoint
         }
 
         internal static string Attribute(XElement element, string name) => (string)element.Attribute(name);
+
+        /// <summary>Through a site collection opened elevated, always; else where the element and those above it
+        /// name the current user in their Readers (logins separated by ';'), or name no Readers.</summary>
+        internal static bool MayView(SPSite site, XElement element) =>
+            site.Elevated || element.AncestorsAndSelf().Where(e => e.Attribute("Readers") != null)
+                .All(e => Attribute(e, "Readers").Split(';').Contains(HttpContext.Current?.User?.Identity.Name));
     }
 
     public class SPSite : IDisposable
     {
         internal readonly XElement Element;
+        internal readonly bool Elevated = SPSecurity.Elevated;
+        internal bool Closed;
 
         /// <summary>Opens the site collection whose URL is the longest prefix of url.</summary>
         public SPSite(string url)
@@ -65,7 +74,7 @@ namespace Microsoft.SharePoint
 
         public SPWeb OpenWeb(Guid id) => AllWebs.First(w => w.ID == id);
 
-        public void Dispose() { }
+        public void Dispose() { Closed = true; }
     }
 
     public class SPContext
@@ -85,7 +94,16 @@ namespace Microsoft.SharePoint
     {
         public delegate void CodeToRunElevated();
 
-        public static void RunWithElevatedPrivileges(CodeToRunElevated code) => code();
+        [ThreadStatic] internal static bool Elevated;
+
+        /// <summary>Runs the code as the system account: the site collections that it opens are elevated.</summary>
+        public static void RunWithElevatedPrivileges(CodeToRunElevated code)
+        {
+            bool elevated = Elevated;
+            Elevated = true;
+            try { code(); }
+            finally { Elevated = elevated; }
+        }
     }
 
     public class SPUser

@@ -35,8 +35,12 @@ namespace Microsoft.SharePoint
     public class SPWeb : IDisposable
     {
         internal readonly XElement Element;
+        private bool closed;
 
         internal SPWeb(SPSite site, XElement web) { Site = site; Element = web; }
+
+        /// <summary>The web's content, while neither the web nor the site collection it was opened through is closed.</summary>
+        private XElement Open => closed || Site.Closed ? throw new InvalidOperationException("The web " + Title + " is closed and can't be used.") : Element;
 
         public Guid ID => Content.Id(Element);
         public string Title => Content.Attribute(Element, "Title");
@@ -45,12 +49,13 @@ namespace Microsoft.SharePoint
         /// <summary>Absolute: the site's URL for its root web, else the parent web's URL and the web's Name.</summary>
         public string Url => Element.Parent.Name == "Web" ? new SPWeb(Site, Element.Parent).Url + "/" + Content.Attribute(Element, "Name") : Site.Url;
 
-        public SPWebCollection Webs => new SPWebCollection(Element.Elements("Web").Select(w => new SPWeb(Site, w)));
-        public SPListCollection Lists => new SPListCollection(Element.Elements("List").Select(l => new SPList(this, l)));
+        public SPWebCollection Webs => new SPWebCollection(Open.Elements("Web").Select(w => new SPWeb(Site, w)));
+        public SPWebCollection GetSubwebsForCurrentUser() => new SPWebCollection(Webs.Where(w => Content.MayView(Site, w.Element)));
+        public SPListCollection Lists => new SPListCollection(Open.Elements("List").Select(l => new SPList(this, l)));
         public SPUserCollection SiteUsers => Site.Users;
         public SPFileCollection Files => new SPFileCollection(this);
 
-        public void Dispose() { }
+        public void Dispose() { closed = true; }
     }
 
     public class SPFile

@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
@@ -93,7 +94,7 @@ namespace AlveRex.Tests
                 try
                 {
                     sqlServer.StandardOutput.ReadLine();
-                    Assert.Equal(new[] { "Users: 3, Sites: 2, Discussion posts: 7, Threads: 4, Documents: 5" }, Section("Statistics"));
+                    Assert.Equal(new[] { "Users: 3, Sites: 2, Discussion posts: 8, Threads: 5, Documents: 6" }, Section("Statistics"));
                     Process.Start("sqlite3", database + " \"drop table aspnet_users\"").WaitForExit();
                     Assert.Contains("no such table: dbo.aspnet_users", site.Get("/default.aspx").Body);
                 }
@@ -123,17 +124,35 @@ namespace AlveRex.Tests
         [Fact]
         public void RollUpListTakesTheWebsThatItsSettingsSelect()
         {
-            Assert.Equal(new[] { "budget.xlsx", "plan.docx" }, Titles(new RollUpList { ReportView = ReportViewType.MostRecentArtifacts, MaxSiteDepth = 0 }));
-            Assert.Equal(new[] { "logo.svg", "notes.txt", "budget.xlsx", "plan.docx" }, Titles(new RollUpList { ReportView = ReportViewType.MostRecentArtifacts, MaxSiteDepth = 2 }));
-            Assert.Equal(new[] { "logo.svg", "notes.txt" }, Titles(new RollUpList { ReportView = ReportViewType.MostRecentArtifacts }, "http://127.0.0.1:8081/team/default.aspx"));
+            Assert.Equal(new[] { "budget.xlsx", "plan.docx" }, Titles(new RollUpList { ReportView = ReportViewType.MostRecentArtifacts }));
+            Assert.Equal(new[] { "budget.xlsx", "plan.docx" }, Titles(new RollUpList { ReportView = ReportViewType.MostRecentArtifacts, IncludeSubsites = true, MaxSiteDepth = 0 }));
+            Assert.Equal(new[] { "logo.svg", "notes.txt", "budget.xlsx", "plan.docx" }, Titles(new RollUpList { ReportView = ReportViewType.MostRecentArtifacts, IncludeSubsites = true, MaxSiteDepth = 2 }));
+            Assert.Equal(new[] { "logo.svg", "notes.txt" }, Titles(new RollUpList { ReportView = ReportViewType.MostRecentArtifacts, IncludeSubsites = true }, "http://127.0.0.1:8081/team/default.aspx"));
             Assert.Equal(new[] { "Old question" }, Titles(new RollUpList { Sites = "http://127.0.0.1:8081/sites/archive" }));
+            // the archive's minutes are for its own reader alone
+            Assert.Equal(new[] { "Dan Roe (1)" }, Render(new RollUpList { ReportView = ReportViewType.MostActiveAuthors, Sites = "http://127.0.0.1:8081/sites/archive" }));
+        }
+
+        [Fact]
+        public void RollUpListReadsItemDatesInTheServersCulture()
+        {
+            CultureInfo culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("en-GB");
+            try
+            {
+                Assert.Equal(new[] { "logo.svg", "notes.txt", "budget.xlsx", "plan.docx" }, Titles(new RollUpList { ReportView = ReportViewType.MostRecentArtifacts, IncludeSubsites = true, MaxSiteDepth = 2 }));
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
         }
 
         [Fact]
         public void RollUpListShowsAtMostMaxDisplayItems()
         {
-            Assert.Equal(new[] { "Release date?", "How do tags work?" }, Titles(new RollUpList { MaxDisplayItems = 2 }));
-            Assert.Equal(new[] { "Ann Lee (5)" }, Render(new RollUpList { ReportView = ReportViewType.MostActiveAuthors, MaxDisplayItems = 1 }));
+            Assert.Equal(new[] { "Release date?", "How do tags work?" }, Titles(new RollUpList { IncludeSubsites = true, MaxDisplayItems = 2 }));
+            Assert.Equal(new[] { "Ann Lee (5)" }, Render(new RollUpList { ReportView = ReportViewType.MostActiveAuthors, IncludeSubsites = true, MaxDisplayItems = 1 }));
         }
 
         [Fact]
