@@ -130,7 +130,7 @@ namespace AlveRex.Blogs.WebControls
             {
                 Logger.LogError(ex);
                 XmlDocument errorDoc = new XmlDocument();
-                errorDoc.LoadXml(string.Format("<Error>{0}</Error>", ex.Message));
+                errorDoc.LoadXml(string.Format("<Error>{0}</Error>", SPEncode.HtmlEncode(ex.Message)));
                 return errorDoc;
             }
             finally
@@ -187,7 +187,7 @@ namespace AlveRex.Blogs.WebControls
             {
                 Logger.LogError(ex);
                 XmlDocument errorDoc = new XmlDocument();
-                errorDoc.LoadXml("<Error>" + ex.Message + "</Error>");
+                errorDoc.LoadXml("<Error>" + SPEncode.HtmlEncode(ex.Message) + "</Error>");
                 return errorDoc;
             }
         }

@@ -117,9 +117,9 @@ namespace AlveRex.Blogs.WebControls
             {
                 Logger.LogError(ex);
                 XmlDocument xmlNodeE = new XmlDocument();
-                // The message goes into the XML as text via LoadXml; a message holding markup
-                // characters would make this throw.
-                xmlNodeE.LoadXml(string.Format("<Error>{0}</Error>", ex.Message));
+                // The message goes into the XML as text via LoadXml, so its markup characters are
+                // encoded first.
+                xmlNodeE.LoadXml(string.Format("<Error>{0}</Error>", SPEncode.HtmlEncode(ex.Message)));
                 return xmlNodeE;
             }
         }
@@ -193,7 +193,7 @@ namespace AlveRex.Blogs.WebControls
                             }
                             else
                             {
-                                tagList.Add(new Tag(tagName, 1, GetFullTagPageURL(this.tagPageURL) + SPEncode.HtmlEncode(tagName)));
+                                tagList.Add(new Tag(tagName, 1, GetFullTagPageURL(this.tagPageURL) + SPEncode.UrlEncode(tagName)));
                                 // The index stored is the position the tag was just added at.
                                 tagsCount.Add(tagName, tagList.Count - 1);
                             }

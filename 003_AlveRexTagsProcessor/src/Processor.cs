@@ -391,7 +391,7 @@ namespace AlveRex.TagsProcessor
                                         // The search link carries the tag between encoded quotes
                                         // so the search matches the whole phrase. The key is the
                                         // title-cased tag, so the link uses that form.
-                                        tagsCollection.Add(tag, new Tag(tag, 1, string.Format("/search/results.aspx?v1=date&k=tags:%22{0}%22", SPEncode.HtmlEncode(tag))));
+                                        tagsCollection.Add(tag, new Tag(tag, 1, string.Format("/search/results.aspx?v1=date&k=tags:%22{0}%22", SPEncode.UrlEncode(tag))));
                                     }
                                 }
                             }

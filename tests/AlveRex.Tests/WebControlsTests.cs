@@ -43,7 +43,7 @@ namespace AlveRex.Tests
             Assert.Contains("<a href=\"http://127.0.0.1:8081/Tags.aspx?Name=Blogs\" title=\"2 posts\" class=\"tag3\">Blogs</a> "
                 + "<a href=\"http://127.0.0.1:8081/Tags.aspx?Name=Sharepoint\" title=\"3 posts\" class=\"tag1\">Sharepoint</a> "
                 + "<a href=\"http://127.0.0.1:8081/Tags.aspx?Name=Tags\" title=\"1 posts\" class=\"tag4\">Tags</a> "
-                + "<a href=\"http://127.0.0.1:8081/Tags.aspx?Name=Web Parts\" title=\"1 posts\" class=\"tag4\">Web Parts</a>", page);
+                + "<a href=\"http://127.0.0.1:8081/Tags.aspx?Name=Web%20Parts\" title=\"1 posts\" class=\"tag4\">Web Parts</a>", page);
         }
 
         [Fact]

@@ -1,5 +1,5 @@
 // Stand-in for the SharePoint object model, a host that can't be had here: see ../SPSite.cs.
-// The encoders hand on to System.Web's.
+// The encoders hand on to System.Web's and System.Uri's.
 using System;
 using System.Web;
 
@@ -9,6 +9,7 @@ namespace Microsoft.SharePoint.Utilities
     {
         public static string HtmlEncode(string value) => HttpUtility.HtmlEncode(value);
         public static string UrlEncodeAsUrl(string url) => HttpUtility.UrlPathEncode(url);
+        public static string UrlEncode(string value) => Uri.EscapeDataString(value);
     }
 
     public static class SPUrlUtility
