@@ -231,7 +231,10 @@ namespace AlveRex.TagsProcessor
                 // count toward the file being built.
                 for (int j = 0; j < site.AllWebs.Count; j++)
                 {
-                    AddTagsToList(site.AllWebs[j],ref homePageTags, tagColumns);
+                    using (SPWeb web = site.AllWebs[j])
+                    {
+                        AddTagsToList(web, ref homePageTags, tagColumns);
+                    }
                 }
 
                 if (homePageTags.Count == 0)
@@ -288,9 +291,10 @@ namespace AlveRex.TagsProcessor
                 xmlDoc.WriteTo(xmlWriter);
                 xmlWriter.Flush();
                 LogMessage("Attempting to save file " + destinationFileUrl);
-                // The writer has been flushed so the stream holds the full document; Files.Add
-                // with overwrite true replaces any earlier file at the same address in the root
-                // web.
+                // The writer has been flushed so the stream holds the full document, and it is
+                // rewound so Files.Add reads all of it; with overwrite true that replaces any earlier
+                // file at the same address in the root web.
+                memStream.Position = 0;
                 site.RootWeb.Files.Add(destinationFileUrl, memStream, true);
                 LogMessage("File " + destinationFileUrl + " saved succesfully");
                 xmlWriter.Close();

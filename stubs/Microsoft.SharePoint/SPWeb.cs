@@ -70,14 +70,13 @@ namespace Microsoft.SharePoint
         private readonly SPWeb web;
         internal SPFileCollection(SPWeb web) { this.web = web; }
 
-        /// <summary>Writes the stream's whole document under the folder that the setting SharePointFiles names, at the web's path and url.</summary>
+        /// <summary>Writes the stream, from where it stands, under the folder that the setting SharePointFiles names, at the web's path and url.</summary>
         public SPFile Add(string url, Stream file, bool overwrite)
         {
             string path = Path.Combine(Content.SettingPath("SharePointFiles"), new Uri(web.Url).AbsolutePath.Trim('/'), url);
             if (!overwrite && File.Exists(path))
                 throw new IOException("A file already exists at " + url);
             Directory.CreateDirectory(Path.GetDirectoryName(path));
-            file.Position = 0;
             using (FileStream output = File.Create(path))
                 file.CopyTo(output);
             return new SPFile(Path.GetFileName(url));
