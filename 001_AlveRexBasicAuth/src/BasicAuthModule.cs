@@ -147,11 +147,11 @@ namespace AlveRex.BasicAuth
 
             //list web service clients identified by their user agent
             if (urlRequested.Contains("_vti_bin/lists.asmx") == true &&
-                userAgent.Contains("MS Web Services Client Protocol") == true) return true;   
+                userAgent != null && userAgent.Contains("MS Web Services Client Protocol") == true) return true;   
 
             //list web service, support for outlook
             if (urlRequested.Contains("_vti_bin/lists.asmx") == true &&
-                userAgent.Contains("Office Outlook") == true) return true;  
+                userAgent != null && userAgent.Contains("Office Outlook") == true) return true;  
 
 
             // Any path or user agent not listed keeps the site's default login behaviour.
