@@ -13,7 +13,7 @@ namespace AlveRex.Tests
     public class TagsProcessorTests : IDisposable
     {
         private readonly string folder = Path.Combine(Path.GetTempPath(), "alverex-tags-" + Guid.NewGuid());
-        private readonly string program = Repo.Path("003_AlveRexTagsProcessor/bin/Debug/net48/AlveRex.TagsProcessor.exe");
+        private readonly string program = Repo.Path("AlveRex.TagsProcessor/bin/Debug/net48/AlveRex.TagsProcessor.exe");
 
         public TagsProcessorTests()
         {
