@@ -150,14 +150,10 @@ namespace AlveRex.Blogs.WebControls
 
         private XmlDocument GetSiteStatistics()
         {
-            SPSite _startSite = null;
             XmlDocument returnDoc = new XmlDocument();
             returnDoc.LoadXml("<rows/>");
             try
             {
-                // Get the root SPSite and SPWeb (actually won't need to do this for a regular web)
-                _startSite = SPContext.Current.Site;
-
                 // Iterate all SPWebs in the web collection
                 foreach (SPWeb avWeb in _availableWebs)
                 {
@@ -169,8 +165,7 @@ namespace AlveRex.Blogs.WebControls
                 using (SqlCommand dbCommand = new SqlCommand("select count(*) from dbo.aspnet_users", dbConnection))
                 {
                     dbConnection.Open();
-                    Int32 nResult = (Int32)dbCommand.ExecuteScalar();
-                    _iTotalUsers = nResult;
+                    _iTotalUsers = (Int32)dbCommand.ExecuteScalar();
                 }
 
                 XmlElement node = returnDoc.CreateElement("row");
@@ -349,8 +344,7 @@ namespace AlveRex.Blogs.WebControls
                                                   {
                                                       if (listItem.DoesUserHavePermissions(SPBasePermissions.ViewListItems))
                                                       {
-                                                          RollupItem item = new RollupItem();
-                                                          item = PopulateItem(listItem);
+                                                          RollupItem item = PopulateItem(listItem);
                                                           this.AddItem(item);
                                                       }
                                                   }
@@ -399,8 +393,7 @@ namespace AlveRex.Blogs.WebControls
                                                   {
                                                       if (listItem.DoesUserHavePermissions(SPBasePermissions.ViewListItems))
                                                       {
-                                                          RollupItem item = new RollupItem();
-                                                          item = PopulateItem(listItem);
+                                                          RollupItem item = PopulateItem(listItem);
                                                           this.AddItem(item);
                                                       }
                                                   }
@@ -686,8 +679,7 @@ namespace AlveRex.Blogs.WebControls
                     {
                         if (listItem.DoesUserHavePermissions(SPBasePermissions.ViewListItems))
                         {
-                            RollupItem item = new RollupItem();
-                            item = PopulateItem(listItem);
+                            RollupItem item = PopulateItem(listItem);
                             this.AddItem(item);
                         }
                     }
