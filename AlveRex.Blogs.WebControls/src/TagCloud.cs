@@ -94,12 +94,12 @@ namespace AlveRex.Blogs.WebControls
         {
             try
             {
-                ArrayList tagField = GetTags();
+                ArrayList tags = GetTags();
 
                 XmlDocument xmlDoc = new XmlDocument();
                 xmlDoc.LoadXml("<rows/>");
 
-                foreach (Tag tag in tagField)
+                foreach (Tag tag in tags)
                 {
                     XmlElement rowNode = xmlDoc.CreateElement("row");
                     rowNode.SetAttribute("tagUrl", tag.Url);
@@ -116,11 +116,11 @@ namespace AlveRex.Blogs.WebControls
             catch (System.Exception ex)
             {
                 Logger.LogError(ex);
-                XmlDocument xmlNodeE = new XmlDocument();
+                XmlDocument errorDoc = new XmlDocument();
                 // The message goes into the XML as text via LoadXml, so its markup characters are
                 // encoded first.
-                xmlNodeE.LoadXml(string.Format("<Error>{0}</Error>", SPEncode.HtmlEncode(ex.Message)));
-                return xmlNodeE;
+                errorDoc.LoadXml(string.Format("<Error>{0}</Error>", SPEncode.HtmlEncode(ex.Message)));
+                return errorDoc;
             }
         }
 
@@ -138,7 +138,7 @@ namespace AlveRex.Blogs.WebControls
 
         private ArrayList GetTags()
         {
-            Hashtable tagsCount = new Hashtable();
+            Hashtable tagIndexes = new Hashtable();
             ArrayList tagList = new ArrayList();
 
             TextInfo textInfo = CultureInfo.CurrentCulture.TextInfo;
@@ -169,13 +169,13 @@ namespace AlveRex.Blogs.WebControls
                         tagName = textInfo.ToTitleCase(tagName);
                         if (!string.IsNullOrEmpty(tagName))
                         {
-                            if (tagsCount.ContainsKey(tagName))
+                            if (tagIndexes.ContainsKey(tagName))
                             {
 
                                 // The hashtable maps a tag name to its position in tagList, so
                                 // counts are updated in place and the list order is kept until the
                                 // final sort.
-                                int index = (int)tagsCount[tagName];
+                                int index = (int)tagIndexes[tagName];
 
                                 ((Tag)tagList[index]).Count = ((Tag)tagList[index]).Count + 1;
 
@@ -195,7 +195,7 @@ namespace AlveRex.Blogs.WebControls
                             {
                                 tagList.Add(new Tag(tagName, 1, GetFullTagPageURL(this.tagPageURL) + SPEncode.UrlEncode(tagName)));
                                 // The index stored is the position the tag was just added at.
-                                tagsCount.Add(tagName, tagList.Count - 1);
+                                tagIndexes.Add(tagName, tagList.Count - 1);
                             }
 
                             totalCount++;
@@ -222,27 +222,27 @@ namespace AlveRex.Blogs.WebControls
         private string GetTagWeight(int Count, int MaxCount)
         {
 
-            // Integer division runs before the cast, so the percentage is truncated: 7 of 9 gives
-            // 77, weight "2"; 1 of 20 gives 5, weight "6".
-            double mc = (double)((Count * 100) / MaxCount);
+            // Integer division runs first, so the percentage is truncated: 7 of 9 gives 77,
+            // weight "2"; 1 of 20 gives 5, weight "6".
+            double percentage = (Count * 100) / MaxCount;
 
-            if (mc > 90)
+            if (percentage > 90)
             {
                 return "1";
             }
-            else if (mc > 70)
+            else if (percentage > 70)
             {
                 return "2";
             }
-            else if (mc > 50)
+            else if (percentage > 50)
             {
                 return "3";
             }
-            else if (mc > 30)
+            else if (percentage > 30)
             {
                 return "4";
             }
-            else if (mc > 10)
+            else if (percentage > 10)
             {
                 return "5";
             }
