@@ -85,11 +85,11 @@ namespace AlveRex.TagsProcessor
         /// <param name="obj">an instance of the Tag object</param>
         public int CompareTo(object obj)
         {
-            Tag c2 = (Tag)obj;
+            Tag other = (Tag)obj;
             // Reversed comparison (other against this) gives descending order by Count, so
             // ArrayList.Sort puts the most used tag first; BuildXMLFile relies on that to read the
             // maximum from index 0.
-            return c2.Count.CompareTo(this.Count);
+            return other.Count.CompareTo(this.Count);
         }
     }
 
@@ -222,7 +222,7 @@ namespace AlveRex.TagsProcessor
             // Keyed by tag name, so each distinct tag appears once and its Count accumulates
             // across every web and list. It is filled fresh for each output file, meaning each
             // file rescans the whole site collection it is built from.
-            SortedList homePageTags = new SortedList();
+            SortedList siteTags = new SortedList();
 
             using(SPSite site = new SPSite(startingSiteUrl))
             {
@@ -233,11 +233,11 @@ namespace AlveRex.TagsProcessor
                 {
                     using (SPWeb web = site.AllWebs[j])
                     {
-                        AddTagsToList(web, ref homePageTags, tagColumns);
+                        AddTagsToList(web, ref siteTags, tagColumns);
                     }
                 }
 
-                if (homePageTags.Count == 0)
+                if (siteTags.Count == 0)
                 {
                     // With no tags, no file is written and any existing file at this address stays
                     // as it was.
@@ -246,16 +246,16 @@ namespace AlveRex.TagsProcessor
                 }
 
 
-                ArrayList temporaryArray = new ArrayList();
-                temporaryArray.InsertRange(0, homePageTags.Values);
-                temporaryArray.Sort();
+                ArrayList tagList = new ArrayList();
+                tagList.InsertRange(0, siteTags.Values);
+                tagList.Sort();
                 // After the descending sort, index 0 holds the highest count, which becomes
                 // MaxCount for every weight. The list is never empty here because the zero-tag
                 // case returned above.
-                int tagCount = ((Tag)temporaryArray[0]).Count;
-                LogMessage(tagCount + " tags found for the file " + destinationFileUrl);
+                int maxCount = ((Tag)tagList[0]).Count;
+                LogMessage(maxCount + " tags found for the file " + destinationFileUrl);
 
-                int arrayCount = temporaryArray.Count;
+                int arrayCount = tagList.Count;
                 if (arrayCount < maxItems)
                 {
                     maxItems = arrayCount;
@@ -264,24 +264,24 @@ namespace AlveRex.TagsProcessor
                 // Keeps only the top maxItems tags by usage. With 40 tags and maxItems 25,
                 // RemoveRange(25, 15) drops the 15 least used; if maxItems exceeds the tag count
                 // it was clamped first so the range is never negative.
-                temporaryArray.RemoveRange(maxItems, arrayCount - maxItems);
+                tagList.RemoveRange(maxItems, arrayCount - maxItems);
 
                 // The cloud is cut by popularity but written out alphabetically, so the name sort
                 // must come after the trim, not before.
-                temporaryArray.Sort(new TagNameSort());
+                tagList.Sort(new TagNameSort());
                 
                 XmlDocument xmlDoc = new XmlDocument();
                 xmlDoc.LoadXml("<rows/>");
 
-                for (int i = 0; i < temporaryArray.Count; i++)
+                for (int i = 0; i < tagList.Count; i++)
                 {
-                    Tag tag = (Tag)temporaryArray[i];
+                    Tag tag = (Tag)tagList[i];
 
                     XmlElement xmlElRow = xmlDoc.CreateElement("row");
                     xmlElRow.SetAttribute("tagUrl", tag.Url);
                     xmlElRow.SetAttribute("title", tag.Count.ToString() + " tags");
                     xmlElRow.SetAttribute("displayTitle", SPEncode.HtmlEncode(tag.Name));
-                    xmlElRow.SetAttribute("weight", GetTagWeight(tag.Count, tagCount));
+                    xmlElRow.SetAttribute("weight", GetTagWeight(tag.Count, maxCount));
                     xmlDoc.DocumentElement.AppendChild(xmlElRow);
 
                 }
