@@ -755,29 +755,17 @@ namespace AlveRex.Blogs.WebControls
 
         public void CreateAvailableWebsList(SPSite Site, SPWeb Web, int depth)
         {
-            SPSecurity.CodeToRunElevated _webSecure = null;
-
             if (depth <= _maxSiteDepth)
             {
-                if (_webSecure == null)
+                // The subwebs of the web itself, as the current user may see them, stay open for the report
+                SPWebCollection depthWebs = Web.GetSubwebsForCurrentUser();
+
+                foreach (SPWeb _subWeb in depthWebs)
                 {
-                    _webSecure = new SPSecurity.CodeToRunElevated(
-                  delegate()
-                  {
-                      // The subwebs of the web itself, as the current user may see them, stay open for the report
-                      SPWebCollection depthWebs = Web.GetSubwebsForCurrentUser();
+                    _availableWebs.Add(_subWeb);
 
-                      foreach (SPWeb _subWeb in depthWebs)
-                      {
-                          _availableWebs.Add(_subWeb);
-
-                          this.CreateAvailableWebsList(Site, _subWeb, (depth + 1));
-                      }
-                  }
-                );
+                    this.CreateAvailableWebsList(Site, _subWeb, (depth + 1));
                 }
-
-                _webSecure();
             }
         }
         #endregion
